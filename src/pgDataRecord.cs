@@ -223,6 +223,20 @@ namespace PostgreSQLHelper
     public Byte[] GetBinary(string cFieldName)
     {
       Byte[] oResult = null;
+      _cLastError = "";
+
+      try
+      {
+        Object oValue = _oDataRow[cFieldName];
+
+        // A database null is DBNull, not a byte array, so it gives null.
+        if (oValue is Byte[])
+          oResult = (Byte[])oValue;
+      }
+      catch (Exception oError)
+      {
+        _cLastError = cFieldName + ":" + oError.Message;
+      }
 
       return oResult;
     }

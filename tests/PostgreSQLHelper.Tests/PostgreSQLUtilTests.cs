@@ -101,6 +101,15 @@ namespace PostgreSQLHelper.Tests
     }
 
     [Fact]
+    public void DataRecord_ReadsBinaryFields()
+    {
+      pgDataRecord oRow = _Connected().GetDataTable("SELECT '\\x010203'::bytea AS b, NULL::bytea AS n").GetRow(1);
+      Assert.Equal(new byte[] { 1, 2, 3 }, oRow.GetBinary("b"));
+      Assert.Null(oRow.GetBinary("n"));
+      Assert.Equal("", oRow.LastError);
+    }
+
+    [Fact]
     public void Close_Disconnects()
     {
       PostgreSQLUtil oUtil = _Connected();
@@ -168,6 +177,9 @@ namespace PostgreSQLHelper.Tests
 
       pgDataRecord oRow = oTable.GetRow(1);
       Assert.Equal("", oRow.GetString("nofield"));
+      Assert.StartsWith("nofield:", oRow.LastError);
+      Assert.Equal(1, oRow.GetInt("id"));
+      Assert.Null(oRow.GetBinary("nofield"));
       Assert.StartsWith("nofield:", oRow.LastError);
     }
   }
