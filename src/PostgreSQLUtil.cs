@@ -397,8 +397,7 @@ namespace PostgreSQLHelper
     /// </summary>
     protected void _LogError(string cErrorText)
     {
-      // The timestamp is joined to the message with no separator between them.
-      string cMessage = "Error: " + DateTime.Now.ToString() + cErrorText;
+      string cMessage = "Error: " + DateTime.Now.ToString() + " " + cErrorText;
 
       // put exception in log
       string logFileName;

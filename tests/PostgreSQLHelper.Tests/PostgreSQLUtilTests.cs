@@ -144,7 +144,11 @@ namespace PostgreSQLHelper.Tests
       {
         _oUtil.LogFileName = cLog;
         Assert.False(_oUtil.Connect2(cHost, "no_such_db", cUser, cPassword, nPort));
-        Assert.Contains(_oUtil.ErrorMessage, File.ReadAllText(cLog));
+        string cLine = File.ReadAllText(cLog);
+        string cEnd = " " + _oUtil.ErrorMessage + "\r\n";
+        Assert.StartsWith("Error: ", cLine);
+        Assert.EndsWith(cEnd, cLine);
+        Assert.True(DateTime.TryParse(cLine.Substring(7, cLine.Length - 7 - cEnd.Length), out _), cLine);
       }
       finally
       {
