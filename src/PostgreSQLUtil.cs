@@ -385,9 +385,7 @@ namespace PostgreSQLHelper
 
     public string GetCultureInfo()
     {
-      // DefaultThreadCurrentCulture is null until SetCultureInfo has succeeded, so calling this
-      // first throws.
-      return CultureInfo.DefaultThreadCurrentCulture.Name;
+      return (CultureInfo.DefaultThreadCurrentCulture ?? CultureInfo.CurrentCulture).Name;
     }
 
 

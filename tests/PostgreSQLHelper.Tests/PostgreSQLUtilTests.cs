@@ -124,6 +124,9 @@ namespace PostgreSQLHelper.Tests
       CultureInfo oSaved = CultureInfo.DefaultThreadCurrentCulture;
       try
       {
+        CultureInfo.DefaultThreadCurrentCulture = null;
+        Assert.Equal(CultureInfo.CurrentCulture.Name, _oUtil.GetCultureInfo());
+
         Assert.True(_oUtil.SetCultureInfo("de-DE"));
         Assert.Equal("de-DE", _oUtil.GetCultureInfo());
 
