@@ -168,8 +168,8 @@ namespace PostgreSQLHelper
 
 
     /// <summary>
-    /// Returns -1 when not connected or when the command throws, so -1 cannot be told apart from a
-    /// failure; otherwise it is the affected row count from ExecuteNonQuery.
+    /// Returns the affected row count from ExecuteNonQuery, which is -1 for a command that reports
+    /// none, such as CREATE; -1 also means not connected or that the command threw.
     /// </summary>
     public int Execute(string cSQLCommand)
     {
@@ -369,8 +369,8 @@ namespace PostgreSQLHelper
 
       try
       {
-        // Sets the default culture for threads created afterwards in the process, not the calling
-        // thread's current culture. An unknown culture name throws and returns false.
+        // Sets the process's default culture, which every thread that has set no culture of its own
+        // uses, the calling one included. An unknown culture name throws and returns false.
         CultureInfo.DefaultThreadCurrentCulture = new CultureInfo(cCultureInfo);
       }
       catch (Exception oError)
